@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using System.Windows.Forms;
 
 /// <summary>
-/// Nombres, valores por defecto y traduccion de teclas de ac4.patch.ini. Los codigos de tecla
+/// Nombres, valores por defecto y traduccion de teclas de ac4_settings.ini. Los codigos de tecla
 /// son los USB HID que usa SDL; los de mando son 1..15 para botones y 0x100 | eje para ejes.
 /// </summary>
 static class Bind

@@ -3,7 +3,7 @@ using System.Globalization;
 using System.IO;
 
 /// <summary>
-/// Lectura y escritura de ac4.patch.ini conservando los comentarios: se abre, se cambian
+/// Lectura y escritura de ac4_settings.ini conservando los comentarios: se abre, se cambian
 /// pocos valores y se guarda todo lo demas tal cual.
 /// </summary>
 class Ini

@@ -140,13 +140,18 @@ static class Files
 
         string toml = Path.Combine(vr, @"mods\espanol\mod.toml");
         // If there is no Spanish mod, only the language flag is written.
-        if (!File.Exists(toml)) return;
+        if (File.Exists(toml)) SetModEnabled(toml, !english);
+    }
+
+    /// <summary>Switches a mod on or off in its mod.toml, keeping its other lines.</summary>
+    public static void SetModEnabled(string toml, bool enabled)
+    {
         var lines = File.ReadAllLines(toml).ToList();
         // The first line that starts with "enabled" and contains "=" is replaced. If there is
         // none, the setting is added at the top.
         int at = lines.FindIndex(l => l.TrimStart().StartsWith("enabled", StringComparison.OrdinalIgnoreCase)
             && l.Contains("="));
-        string want = "enabled = " + (english ? "false" : "true");
+        string want = "enabled = " + (enabled ? "true" : "false");
         if (at >= 0) lines[at] = want; else lines.Insert(0, want);
         File.WriteAllLines(toml, lines, new UTF8Encoding(false));
     }

@@ -5,9 +5,10 @@ using System.Globalization;
 static class L
 {
     /// <summary>
-    /// Read once, when the class is first used. Every UI language other than Spanish gets English.
+    /// Read once, when the class is first used: every UI language other than Spanish gets English.
+    /// The wizard's language buttons set it afterwards.
     /// </summary>
-    public static readonly bool En = !CultureInfo.CurrentUICulture.TwoLetterISOLanguageName
+    public static bool En = !CultureInfo.CurrentUICulture.TwoLetterISOLanguageName
         .Equals("es", System.StringComparison.OrdinalIgnoreCase);
 
     /// <summary>Spanish first, English after it, in the same call.</summary>

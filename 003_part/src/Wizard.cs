@@ -123,8 +123,10 @@ internal class Wizard : Form
                 Invalidate(new Rectangle(0, Px(300), ClientSize.Width, ClientSize.Height - Px(370)));
         };
         // The taskbar helper and the animation start once the window is on screen, when it has a
-        // handle to report progress against.
-        Shown += delegate { taskbar = new TaskbarProgress(); anim.Start(); };
+        // handle to report progress against. Without a Windows taskbar the helper cannot be made
+        // and taskbar stays null. The buttons are laid out again here: before the window shows,
+        // every Visible reads false.
+        Shown += delegate { LayoutButtons(); try { taskbar = new TaskbarProgress(); } catch { } anim.Start(); };
         GoTo(0);
     }
 
@@ -173,9 +175,10 @@ internal class Wizard : Form
     Label AddText(int p, Font f, Color c, int x, int y, int w)
     {
         // MaximumSize with height 0 makes the auto-sized label wrap at w and grow downwards as far
-        // as the text needs.
+        // as the text needs. Mono wraps an auto-sized label only at its minimum width, hence the
+        // same width there.
         var l = new Label { Font = f, ForeColor = c, BackColor = Color.Transparent,
-            AutoSize = true, MaximumSize = new Size(w, 0), Location = new Point(x, y) };
+            AutoSize = true, MaximumSize = new Size(w, 0), MinimumSize = new Size(w, 0), Location = new Point(x, y) };
         // Every page control is recorded in pages[p] so GoTo can show exactly one page's set.
         Controls.Add(l); pages[p].Add(l);
         return l;
@@ -1022,7 +1025,9 @@ internal class Wizard : Form
             Application.DoEvents();
             using (var bmp = new Bitmap(ClientSize.Width, ClientSize.Height))
             {
-                DrawToBitmap(bmp, new Rectangle(0, 0, bmp.Width, bmp.Height));
+                // Taken from the screen, as the window shows it: Mono's DrawToBitmap paints the form
+                // alone, without its child controls.
+                using (var g = Graphics.FromImage(bmp)) g.CopyFromScreen(PointToScreen(Point.Empty), Point.Empty, bmp.Size);
                 bmp.Save(Path.Combine(dir, i + "-" + Steps[i] + ".png"));
             }
         }
