@@ -392,7 +392,7 @@ internal class Wizard : Form
                 // line, "# " headings become upper case, and bold, italic and code marks are
                 // dropped.
                 IEnumerable<string> lines = txt.Split('\n').Select(l =>
-                    l.StartsWith("## ") ? "\n" + l.Substring(3).ToUpperInvariant() :
+                    l.StartsWith("## ") ? "\r\n" + l.Substring(3).ToUpperInvariant() :
                     l.StartsWith("# ") ? l.Substring(2).ToUpperInvariant() :
                     l.Replace("**", "").Replace("*", "").Replace("`", ""));
                 // The text box needs CRLF to break lines, so the LF-only text is joined back with
