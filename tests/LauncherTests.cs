@@ -29,17 +29,6 @@ public class LauncherTests
         return root;
     }
 
-    static C Find<C>(Control parent, string text) where C : Control
-    {
-        foreach (Control c in parent.Controls)
-        {
-            if (c is C && c.Text == text) return (C)c;
-            var inner = Find<C>(c, text);
-            if (inner != null) return inner;
-        }
-        return null;
-    }
-
     static string Settings(string root) { return File.ReadAllText(Path.Combine(root, "VulkanRuntime", "runtime", "ac4_settings.ini")); }
 
     // ---------------------------------------------------------------- the launcher's jobs
@@ -56,7 +45,7 @@ public class LauncherTests
             Assert.False(T.Get<CheckBox>(f, "fullscreen").Checked);
             Assert.Equal(1.25m, T.Get<NumericUpDown>(f, "fov").Value);
             T.Get<CheckBox>(f, "vsync").Checked = false;
-            Find<Button>(f, "Guardar").PerformClick();
+            T.Find<Button>(f, "Guardar").PerformClick();
         }
         string ini = Settings(root);
         Assert.Contains("; window or full screen", ini);
@@ -105,12 +94,12 @@ public class LauncherTests
             var pads = T.Get<ComboBox[,]>(f, "padCells");
             Assert.Equal("codigo 264", pads[8, 0].Text);     // a code outside the choices is kept
             pads[3, 1].SelectedIndex = 6;                    // the sixth button: Guide
-            Find<Button>(f, "Guardar").PerformClick();
+            T.Find<Button>(f, "Guardar").PerformClick();
             string ini = Settings(root);
             Assert.Contains("start_2                    = 7", ini);
             Assert.Contains("start_2                    = 6", ini.Substring(ini.IndexOf("[gamepad]")));
             Assert.Contains("l2                         = 264", ini);
-            Find<Button>(f, "Restaurar valores por defecto").PerformClick();
+            T.Find<Button>(f, "Restaurar valores por defecto").PerformClick();
             Assert.Equal("Enter", cells[3, 0].Text);
             Assert.Equal("-", cells[3, 1].Text);
             Assert.Equal(Bind.PadName(265), pads[8, 0].Text);
@@ -127,10 +116,10 @@ public class LauncherTests
             var mods = T.Get<CheckedListBox>(f, "mods");
             Assert.Equal(new[] { "Texto en español", "hud" }, mods.Items.Cast<string>());   // by name, else folder; not the cheats mod
             mods.SetItemChecked(1, true);
-            Find<Button>(f, "Guardar").PerformClick();
+            T.Find<Button>(f, "Guardar").PerformClick();
             Assert.Equal(new[] { "enabled = true", "author = \"x\"" }, File.ReadAllLines(hud));
             mods.SetItemChecked(1, false);
-            Find<Button>(f, "Guardar").PerformClick();
+            T.Find<Button>(f, "Guardar").PerformClick();
             Assert.Equal("enabled = false", File.ReadAllLines(hud)[0]);
         }
     }
@@ -144,7 +133,7 @@ public class LauncherTests
             f.Show();
             T.Get<TabControl>(f, "tabs").SelectedIndex = 3;
             var list = T.Get<CheckedListBox>(f, "cheatList");
-            var add = Find<Button>(f, "Añadir");
+            var add = T.Find<Button>(f, "Añadir");
             Func<string, string, List<string>> addCheat = (name, codes) =>
             {
                 T.Get<TextBox>(f, "cheatName").Text = name;
@@ -159,8 +148,8 @@ public class LauncherTests
             Assert.Equal(new[] { "Municion", "Dinero", "Misiles" }, list.Items.Cast<string>());
             list.SetItemChecked(0, false);
             list.SelectedIndex = 2;
-            Find<Button>(f, "Quitar").PerformClick();
-            Find<Button>(f, "Guardar").PerformClick();
+            T.Find<Button>(f, "Quitar").PerformClick();
+            T.Find<Button>(f, "Guardar").PerformClick();
         }
         var saved = Cheats.Load(Path.Combine(vr, "cheats.pnach"));
         Assert.Equal(new[] { "Municion", "Dinero" }, saved.Select(c => c.Name));

@@ -36,6 +36,18 @@ static class T
         catch (TargetInvocationException e) { throw e.InnerException; }
     }
 
+    /// <summary>The control of that type and text, anywhere inside parent.</summary>
+    public static C Find<C>(Control parent, string text) where C : Control
+    {
+        foreach (Control c in parent.Controls)
+        {
+            if (c is C && c.Text == text) return (C)c;
+            var inner = Find<C>(c, text);
+            if (inner != null) return inner;
+        }
+        return null;
+    }
+
     public static string Dir()
     {
         string d = Path.Combine(Path.GetTempPath(), "ac4-tests", Guid.NewGuid().ToString("N"));
