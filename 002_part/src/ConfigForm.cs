@@ -115,6 +115,7 @@ class ConfigForm : Form
         page.Controls.Add(rows);
         string[] heads = { "Acción", "Tecla", "Tecla 2", "Mando", "Mando 2" };
         int[] xs = { 8, 160, 262, 364, 516 };
+        var choices = Bind.PadChoices().Select(kv => kv.Key).ToList();
         for (int h = 0; h < heads.Length; h++) page.Controls.Add(new Label { Text = heads[h], AutoSize = true, Location = new Point(xs[h], 8) });
         for (int i = 0; i < Bind.Actions.Length; i++)
         {
@@ -134,7 +135,10 @@ class ConfigForm : Form
                     }
                 };
                 var pad = padCells[i, j] = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Location = new Point(xs[3 + j], y + 1), Width = 145 };
-                pad.SelectedIndexChanged += delegate { if (pad.SelectedItem != null) pads[action, slot] = ((PadItem)pad.SelectedItem).Code; };
+                // A code from the file that is not among the choices is offered too, so it is kept.
+                foreach (int code in choices.Contains(pads[i, j]) ? choices : choices.Concat(new[] { pads[i, j] }))
+                    pad.Items.Add(new PadItem { Code = code });
+                pad.SelectedIndexChanged += delegate { pads[action, slot] = ((PadItem)pad.SelectedItem).Code; };
                 rows.Controls.Add(key);
                 rows.Controls.Add(pad);
             }
@@ -159,19 +163,11 @@ class ConfigForm : Form
 
     void ShowBindings()
     {
-        var choices = Bind.PadChoices().Select(kv => kv.Key).ToList();
         for (int i = 0; i < Bind.Actions.Length; i++)
             for (int j = 0; j < 2; j++)
             {
                 keyCells[i, j].Text = Bind.KeyName(keys[i, j]);
-                var pad = padCells[i, j];
-                pad.Items.Clear();
-                // A code from the file that is not among the choices is offered too, so it is kept.
-                foreach (int code in choices.Contains(pads[i, j]) ? choices : choices.Concat(new[] { pads[i, j] }))
-                {
-                    pad.Items.Add(new PadItem { Code = code });
-                    if (code == pads[i, j]) pad.SelectedIndex = pad.Items.Count - 1;
-                }
+                padCells[i, j].SelectedItem = padCells[i, j].Items.Cast<PadItem>().First(p => p.Code == pads[i, j]);
             }
     }
 
