@@ -179,8 +179,8 @@ class InstallJob
             double splitAt = needTools ? 0.30 : 0.92;
             string root = Path.GetDirectoryName(Dest);
             Directory.CreateDirectory(root);
-            // A new install unpacks straight into the destination; an update
-            // unpacks beside it and is then moved over.
+            // A new install unpacks straight into the destination, which a failed or cancelled
+            // unpack takes away again; an update unpacks beside it and is then moved over.
             string into = update ? Path.Combine(root, ".zenvovia-update-" + Guid.NewGuid().ToString("N")) : Dest;
             try
             {
@@ -198,6 +198,7 @@ class InstallJob
                     MoveTree(into, Dest, update);
                 }
             }
+            catch { if (!update) DeleteTree(into); throw; }
             finally { if (update) DeleteTree(into); }
             Directory.CreateDirectory(Path.Combine(Dest, "gamedata"));
             string ps2 = Path.Combine(Dest, @"gamedata\ps2_image.bin");

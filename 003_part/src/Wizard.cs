@@ -641,9 +641,9 @@ internal class Wizard : Form
         Action<bool, string> ok = delegate(bool yes, string what) { sb.Append(yes ? "✓  " : "✗  ").Append(what).Append("\n"); };
         ok(Deps.Windows64, Deps.Windows64 ? T("Windows 10/11 de 64 bits", "64-bit Windows 10/11")
                                           : T("Hace falta Windows 10 u 11 de 64 bits", "64-bit Windows 10 or 11 is needed"));
-        // 394802 is compared with the .NET Framework release number; anything below gets the
-        // missing line.
-        ok(net >= 394802, net >= 394802
+        // 528040 (4.8) is compared with the .NET Framework release number; anything below gets
+        // the missing line.
+        ok(net >= 528040, net >= 528040
             ? T(".NET Framework 4 (incluido en Windows)", ".NET Framework 4 (part of Windows)")
             : T("Falta .NET Framework 4.8", ".NET Framework 4.8 is missing"));
         ok(Deps.VulkanLoader, (Deps.VulkanLoader ? "Vulkan" : T("Falta Vulkan: instala el driver de tu tarjeta gráfica",
