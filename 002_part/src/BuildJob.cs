@@ -202,6 +202,7 @@ class BuildJob
             wc.DownloadFileCompleted += (s, e) => { err = e.Error; if (e.Cancelled) err = new OperationCanceledException(); done.Set(); };
             wc.DownloadFileAsync(new Uri("https://repo.msys2.org/distrib/msys2-x86_64-latest.sfx.exe"), sfxPath);
             done.WaitOne();
+            if (err is OperationCanceledException) throw err;
             if (err != null) throw new Exception("No se pudo descargar MSYS2: " + err.Message);
         }
     }

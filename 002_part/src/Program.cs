@@ -200,7 +200,7 @@ static class Builder {
   public static bool NeedsHdMenus {
     get {
       return File.Exists(Path.Combine(Src, "tools", "ac4_hd_menus.py")) && IsoFile != null
-             && File.Exists(ElfPath) && !Directory.Exists(Path.Combine(Runtime, "textures", "hd"));
+             && File.Exists(ElfPath) && !Directory.Exists(HdMenusDir);
     }
   }
 
