@@ -7,8 +7,8 @@
 set -e
 repo=$(cd "$(dirname "$0")/.." && pwd)
 game=$(realpath -m "${AC4_GAME:-$repo/out/game}")
-bin=$repo/002_part/bin/Debug/net48
-[ -f "$bin/Jugar.exe" ] || dotnet build "$repo/002_part/Jugar.csproj" -v q >&2
+bin=$repo/Jugar/bin/Debug/net48
+[ -f "$bin/Jugar.exe" ] || dotnet build "$repo/Jugar/Jugar.csproj" -v q >&2
 mkdir -p "$game/VulkanRuntime/runtime"
 cp "$bin/Jugar.exe" "$bin/Jugar.exe.config" "$bin/libuser32.so" "$game/"
 [ -d "$game/VulkanRuntime/source" ] || cp -r "$repo/stubs/source" "$game/VulkanRuntime/source"
