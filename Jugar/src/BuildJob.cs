@@ -214,11 +214,11 @@ class BuildJob
         int lines = 0;
         // -o is the extraction target for the self-extracting 7-zip archive. It must
         // not end in a backslash: Windows treats the quotation mark as escaped then.
-        string oTrimmed = target.EndsWith(@"\") ? target : target + @"\";
+        string withSlash = target.EndsWith(@"\") ? target : target + @"\";
         // The trailing "." keeps a quoted path from ending in a backslash; without quotes no
         // escaping issue arises. Only a path with a space is quoted, so a path without spaces is
         // passed as is.
-        string o = oTrimmed.Contains(" ") ? "-o\"" + oTrimmed + ".\"" : "-o" + oTrimmed;
+        string o = withSlash.Contains(" ") ? "-o\"" + withSlash + ".\"" : "-o" + withSlash;
         Must(Exec(sfxPath, "-y " + o, target, null, delegate(string s) { lines++; p(Math.Min(0.95, lines / 3000.0)); }), "No se pudo instalar MSYS2");
         try { File.Delete(sfxPath); } catch { }
         if (!Builder.MsysPresent) throw new Exception("MSYS2 no quedó instalado en " + Builder.Msys);
@@ -384,12 +384,12 @@ class BuildJob
 
     int Configure(bool pgo)
     {
-        string u = Fwd(Builder.Ucrt);
+        string ucrt = Fwd(Builder.Ucrt);
         string args = string.Format("-S \"{0}\" -B \"{1}\" -G Ninja -DCMAKE_BUILD_TYPE=Release -DCMAKE_C_COMPILER={2}/bin/gcc.exe -DCMAKE_CXX_COMPILER={2}/bin/c++.exe "
             + "-DCMAKE_PREFIX_PATH={2} -DPS2_NATIVE_CPU=ON " + (pgo
                 ? "-DPS2_PGO_MODE=use -DPS2_PGO_DIR=\"" + Fwd(PgoDir) + "\"" + (File.Exists(Path.Combine(PgoDir, "FRESH")) ? " -DPS2_PGO_FRESH=ON" : "")
                 : "-DPS2_PGO_MODE=off"),
-            Fwd(Builder.Src), Fwd(ReleaseDir), u);
+            Fwd(Builder.Src), Fwd(ReleaseDir), ucrt);
         return Exec(Path.Combine(Builder.Ucrt, "bin", "cmake.exe"), args, Builder.Src, ToolEnv(), null);
     }
 
@@ -503,15 +503,15 @@ class BuildJob
                 long weight = 20000;
                 if (o.Success) { long w; if (weights.TryGetValue(o.Groups[1].Value, out w)) weight = w; }
                 else if (m.Groups[3].Value.Contains("Linking")) weight = total / 50;
-                double es;
+                double estimate;
                 lock (gate)
                 {
                     finished += weight;
                     last = DateTime.UtcNow;
                     // Capped at 0.99 so the estimate never shows a finished step before the build
                     // process exits.
-                    es = Math.Min(0.99, (double)finished / total);
-                    if (es > shown) shown = es;
+                    estimate = Math.Min(0.99, (double)finished / total);
+                    if (estimate > shown) shown = estimate;
                     p(shown);
                 }
             });
@@ -555,8 +555,8 @@ class BuildJob
     // along with it: objdump reads each import table in turn.
     void CopyDlls(string exe)
     {
-        string u = Path.Combine(Builder.Ucrt, "bin");
-        string objdump = Path.Combine(u, "objdump.exe");
+        string ucrtBin = Path.Combine(Builder.Ucrt, "bin");
+        string objdump = Path.Combine(ucrtBin, "objdump.exe");
         var done = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         var queue = new Queue<string>();
         queue.Enqueue(exe);
@@ -565,7 +565,7 @@ class BuildJob
         {
             string path = queue.Dequeue();
             var names = new List<string>();
-            Exec(objdump, "-p \"" + path + "\"", u, ToolEnv(), delegate(string s) { Match m = rx.Match(s); if (m.Success) lock (names) names.Add(m.Groups[1].Value); });
+            Exec(objdump, "-p \"" + path + "\"", ucrtBin, ToolEnv(), delegate(string s) { Match m = rx.Match(s); if (m.Success) lock (names) names.Add(m.Groups[1].Value); });
             foreach (string name in names)
             {
                 // Each DLL is handled once even if several modules import it, which also stops
@@ -577,7 +577,7 @@ class BuildJob
                     try { File.Delete(Path.Combine(Builder.Runtime, name)); } catch { }
                     continue;
                 }
-                string src = Path.Combine(u, name);
+                string src = Path.Combine(ucrtBin, name);
                 // DLLs not in the UCRT64 bin folder, such as system DLLs, are neither copied nor
                 // followed.
                 if (!File.Exists(src)) continue;

@@ -110,11 +110,11 @@ static class Cheats
                 outp.Add(string.Join(",", csv.Select(x => x.Trim()).ToArray()));
                 continue;
             }
-            var h = line.Split(new[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
+            var words = line.Split(new[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
             uint w0, w1;
             // Only the first word must be exactly 8 hex digits. The second only has to parse as
             // hex.
-            if (h.Length == 2 && h[0].Length == 8 && uint.TryParse(h[0], System.Globalization.NumberStyles.HexNumber, System.Globalization.CultureInfo.InvariantCulture, out w0) && uint.TryParse(h[1], System.Globalization.NumberStyles.HexNumber, System.Globalization.CultureInfo.InvariantCulture, out w1))
+            if (words.Length == 2 && words[0].Length == 8 && uint.TryParse(words[0], System.Globalization.NumberStyles.HexNumber, System.Globalization.CultureInfo.InvariantCulture, out w0) && uint.TryParse(words[1], System.Globalization.NumberStyles.HexNumber, System.Globalization.CultureInfo.InvariantCulture, out w1))
             {
                 // Example: "1012ABCD 0000FFFF" is type 1 at address 0012ABCD and becomes
                 // "1,EE,0012ABCD,short,0000FFFF".

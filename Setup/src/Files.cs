@@ -84,14 +84,14 @@ static class Files
             if (!Directory.Exists(dir)) return;
             string full = Path.GetFullPath(dir);
             // The \\?\ prefix lifts the 260-character limit for these calls.
-            string long_ = full.StartsWith(@"\\?\") ? full : @"\\?\" + full;
-            foreach (string f in Directory.GetFiles(long_, "*", SearchOption.AllDirectories))
+            string longPath = full.StartsWith(@"\\?\") ? full : @"\\?\" + full;
+            foreach (string f in Directory.GetFiles(longPath, "*", SearchOption.AllDirectories))
             {
                 // Read-only files would make Directory.Delete fail.
                 try { File.SetAttributes(f, FileAttributes.Normal); }
                 catch { }
             }
-            Directory.Delete(long_, true);
+            Directory.Delete(longPath, true);
         }
         catch { }
         // Whatever is left: rd on the extended-length path.

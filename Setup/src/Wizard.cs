@@ -24,7 +24,7 @@ internal class Wizard : Form
     static readonly Color Bad = Color.FromArgb(255, 140, 110);
     static readonly Color Field = Color.FromArgb(22, 30, 44);
 
-    readonly float s;
+    readonly float scale;
     readonly Image bg;
     readonly Font fLabel, fTitle, fLead, fBody, fSmall, fPct, fMono, fButton, fStep, fPhase;
     int page;
@@ -47,7 +47,7 @@ internal class Wizard : Form
     readonly Stopwatch clock = new Stopwatch();
     TaskbarProgress taskbar;
 
-    int Px(float v) { return (int)Math.Round(v * s); }
+    int Px(float v) { return (int)Math.Round(v * scale); }
 
     static string T(string es, string en) { return L.T(es, en); }
 
@@ -63,9 +63,9 @@ internal class Wizard : Form
 
     public Wizard()
     {
-        // Every size below goes through Px, so s scales the 96-dpi layout; at 144 dpi s is 1.5 and
-        // Px(960) gives 1440.
-        using (var g = CreateGraphics()) s = g.DpiX / 96f;
+        // Every size below goes through Px, so scale sizes the 96-dpi layout to the screen; at 144
+        // dpi scale is 1.5 and Px(960) gives 1440.
+        using (var g = CreateGraphics()) scale = g.DpiX / 96f;
         FormBorderStyle = FormBorderStyle.None;
         StartPosition = FormStartPosition.CenterScreen;
         ClientSize = new Size(Px(960), Px(600));
@@ -666,11 +666,11 @@ internal class Wizard : Form
         // check.
         if (prompt && page == 3 && !Deps.VulkanLoader)
         {
-            string page2 = Deps.DriverPage(gpus);
+            string driverPage = Deps.DriverPage(gpus);
             if (MessageBox.Show(this, T("No se encontró Vulkan. ¿Abrir la página del driver de tu tarjeta gráfica?\n\n",
-                "Vulkan was not found. Open the driver page of your graphics card?\n\n") + page2,
+                "Vulkan was not found. Open the driver page of your graphics card?\n\n") + driverPage,
                 Text, MessageBoxButtons.YesNo, MessageBoxIcon.Information) == DialogResult.Yes)
-                try { Process.Start(page2); } catch { }
+                try { Process.Start(driverPage); } catch { }
         }
     }
 
@@ -774,7 +774,7 @@ internal class Wizard : Form
 
         // masthead: house line + step rail
         using (var br = new SolidBrush(Accent)) g.FillRectangle(br, x, Px(58), Px(28), Px(3));
-        Theme.DrawSpaced(g, "MOBIUS01  ·  ACE COMBAT 04  ·  SHATTERED SKIES", fLabel, Muted, x + Px(40), Px(50), 1.6f * s);
+        Theme.DrawSpaced(g, "MOBIUS01  ·  ACE COMBAT 04  ·  SHATTERED SKIES", fLabel, Muted, x + Px(40), Px(50), 1.6f * scale);
 
         float px = x;
         var names = Steps;
@@ -854,7 +854,7 @@ internal class Wizard : Form
         // title bar: custom (chromeless form)
         if (hoverMin) using (var br = new SolidBrush(Color.FromArgb(40, 255, 255, 255))) g.FillRectangle(br, rMin);
         if (hoverClose) using (var br = new SolidBrush(Color.FromArgb(220, 196, 43, 28))) g.FillRectangle(br, rClose);
-        using (var pen = new Pen(Ink, Math.Max(1f, s)))
+        using (var pen = new Pen(Ink, Math.Max(1f, scale)))
         {
             int cx = rClose.X + rClose.Width / 2, cy = rClose.Y + rClose.Height / 2, r = Px(5);
             g.DrawLine(pen, cx - r, cy - r, cx + r, cy + r);

@@ -84,8 +84,8 @@ internal static class InstallerCore
         // The extent is at 158 and the extended attribute length is at 157, combined the same way
         // as in Find.
         byte[] root=Read(iso,((long)U32(pvd,158)+pvd[157])*(long)Sector,(int)rootSize);
-        Entry sc=Find(iso,root,"SYSTEM.CNF");if(sc.Length>65536)throw new InvalidDataException("Invalid SYSTEM.CNF.");
-        string cnf=Encoding.ASCII.GetString(Read(iso,sc.Offset,sc.Length));
+        Entry cnfEntry=Find(iso,root,"SYSTEM.CNF");if(cnfEntry.Length>65536)throw new InvalidDataException("Invalid SYSTEM.CNF.");
+        string cnf=Encoding.ASCII.GetString(Read(iso,cnfEntry.Offset,cnfEntry.Length));
         // SYSTEM.CNF must name this executable, so other regions are rejected before the larger
         // read.
         if(cnf.IndexOf("SLUS_201.52",StringComparison.OrdinalIgnoreCase)<0)throw new InvalidDataException("This region or revision is unsupported. Use the USA disc (SLUS-20152).");
