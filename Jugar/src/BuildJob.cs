@@ -98,12 +98,11 @@ class BuildJob
                 if (Cancel) throw new OperationCanceledException();
                 Log("== " + s.Name);
                 double baseFrac = doneW / totalW, w = s.Weight / totalW;
-                string name = s.Name;
-                this.Report(baseFrac, name, "");
+                Report(baseFrac, s.Name, "");
                 // Each step sees its own 0..1 range; the clamp keeps a runaway callback from
                 // pushing the bar outside the step's slice. Example: weights 10 and 30 give the
                 // second step the range 0.25 to 1.0, and f = 0.5 shows 0.625.
-                s.Run(f => this.Report(baseFrac + w * Math.Max(0, Math.Min(1, f)), name, null));
+                s.Run(f => Report(baseFrac + w * Math.Max(0, Math.Min(1, f)), s.Name, null));
                 doneW += s.Weight;
             }
             // The stamp is written only after a full rebuild finishes every step; a cancel or

@@ -18,7 +18,7 @@ class KeyCapture : Form
     public KeyCapture(string action)
     {
         Text = "Asignar tecla"; FormBorderStyle = FormBorderStyle.FixedDialog; StartPosition = FormStartPosition.CenterParent;
-        MaximizeBox = false; MinimizeBox = false; ClientSize = new System.Drawing.Size(360, 110); KeyPreview = true;
+        MaximizeBox = false; MinimizeBox = false; ClientSize = new Size(360, 110); KeyPreview = true;
         var l = new Label();
         l.Text = "Pulsa la tecla para \"" + action + "\".\n\nEsc: cancelar     Supr: dejar sin tecla";
         l.Dock = DockStyle.Fill; l.TextAlign = ContentAlignment.MiddleCenter; Controls.Add(l); Theme.StyleDialog(this);

@@ -151,20 +151,15 @@ internal class Wizard : Form
     {
         // Each button is at least Px(110) wide, or its text plus Px(36) of padding if that is
         // wider.
-        Button[] all = { bNext, bBack, bCancel };
-        for (int i = 0; i < all.Length; i++)
-        {
-            var b = all[i];
+        Button[] order = { bNext, bBack, bCancel };
+        foreach (var b in order)
             b.Width = Math.Max(Px(110), TextRenderer.MeasureText(b.Text, fButton).Width + Px(36));
-        }
         int y = ClientSize.Height - Px(58);
         int x = ClientSize.Width - Px(40);
         // Buttons are placed right to left from the right margin, so Next is rightmost; hidden
         // ones take no room and leave no gap.
-        Button[] order = { bNext, bBack, bCancel };
-        for (int i = 0; i < order.Length; i++)
+        foreach (var b in order)
         {
-            var b = order[i];
             if (!b.Visible) continue;
             x -= b.Width;
             b.Location = new Point(x, y);
@@ -538,10 +533,9 @@ internal class Wizard : Form
         get
         {
             // 900 + 1000 + 2000 MiB = 3900 MiB, shown by Gb as "3.8 GB".
-            long need = 900L * 1024 * 1024                // the game's own files
-                      + 1000L * 1024 * 1024               // the recompilation
-                      + 2000L * 1024 * 1024;              // the compilation toolchain itself
-            return need;
+            return 900L * 1024 * 1024                     // the game's own files
+                 + 1000L * 1024 * 1024                    // the recompilation
+                 + 2000L * 1024 * 1024;                   // the compilation toolchain itself
         }
     }
 

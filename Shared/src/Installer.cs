@@ -14,7 +14,7 @@ partial class TaskbarProgress
     /// <summary>
     /// HrInit must run before any other ITaskbarList3 call.
     /// </summary>
-    public TaskbarProgress(){ tb=(ITaskbarList3)(object)new CTaskbarList(); tb.HrInit(); }
+    public TaskbarProgress(){ tb=(ITaskbarList3)new CTaskbarList(); tb.HrInit(); }
     /// <summary>
     /// A value above 1.5 clears the bar (state 0). A negative value shows a full bar in the error
     /// state (4). Otherwise the bar is normal (state 2) in thousandths, e.g. 0.42 gives 420/1000.

@@ -83,7 +83,7 @@ internal static class InstallerCore
         uint rootSize=U32(pvd,166);if(rootSize<34||rootSize>4194304)throw new InvalidDataException("Invalid ISO root directory.");
         // The extent is at 158 and the extended attribute length is at 157, combined the same way
         // as in Find.
-        byte[] root=Read(iso,((long)U32(pvd,158)+pvd[157])*(long)Sector,(int)rootSize);
+        byte[] root=Read(iso,((long)U32(pvd,158)+pvd[157])*Sector,(int)rootSize);
         Entry cnfEntry=Find(iso,root,"SYSTEM.CNF");if(cnfEntry.Length>65536)throw new InvalidDataException("Invalid SYSTEM.CNF.");
         string cnf=Encoding.ASCII.GetString(Read(iso,cnfEntry.Offset,cnfEntry.Length));
         // SYSTEM.CNF must name this executable, so other regions are rejected before the larger
@@ -129,7 +129,7 @@ internal static class InstallerCore
         uint phoff=U32(elf,28);int phentsize=BitConverter.ToUInt16(elf,42),phnum=BitConverter.ToUInt16(elf,44);
         // The program header table must lie wholly inside the file. Long arithmetic keeps
         // phoff+size from wrapping.
-        if(phentsize<32||phnum==0||(long)phoff+(long)phentsize*phnum>elf.Length)throw new InvalidDataException("Invalid ELF program headers.");
+        if(phentsize<32||phnum==0||phoff+(long)phentsize*phnum>elf.Length)throw new InvalidDataException("Invalid ELF program headers.");
         byte[] ram=new byte[ImageSize];uint lowest=uint.MaxValue;long highest=0;
         for(int i=0;i<phnum;i++)
         {
@@ -139,13 +139,13 @@ internal static class InstallerCore
             uint off=U32(elf,ph+4),vaddr=U32(elf,ph+8),fileSize=U32(elf,ph+16),memSize=U32(elf,ph+20);
             // Each segment must sit within [ImageBase, ImageBase+ImageSize). The part beyond
             // fileSize stays zero because the new array starts zeroed.
-            if(fileSize>memSize||vaddr<ImageBase||(long)vaddr+memSize>(long)(ImageBase+ImageSize)||(long)off+fileSize>elf.Length)throw new InvalidDataException("The ELF load layout is unsupported.");
+            if(fileSize>memSize||vaddr<ImageBase||(long)vaddr+memSize>ImageBase+ImageSize||(long)off+fileSize>elf.Length)throw new InvalidDataException("The ELF load layout is unsupported.");
             Buffer.BlockCopy(elf,(int)off,ram,(int)vaddr-(int)ImageBase,(int)fileSize);
             lowest=Math.Min(lowest,vaddr);highest=Math.Max(highest,(long)vaddr+memSize);
         }
         // Together, the loaded segments must start exactly at ImageBase and end exactly at
         // ImageBase+ImageSize.
-        if(lowest!=ImageBase||highest!=(long)(ImageBase+ImageSize))throw new InvalidDataException("The game's memory layout does not match this runtime.");
+        if(lowest!=ImageBase||highest!=ImageBase+ImageSize)throw new InvalidDataException("The game's memory layout does not match this runtime.");
         return ram;
     }
 
