@@ -188,7 +188,7 @@ class BuildJob
     {
         sfxPath = Path.Combine(Path.GetTempPath(), "ac4-msys2-installer.sfx.exe");
         ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
-        Log("download https://repo.msys2.org/distrib/msys2-x86_64-latest.sfx.exe");
+        Log("download " + Builder.MsysUrl);
         using (var wc = new WebClient())
         using (var done = new ManualResetEvent(false))
         {
@@ -199,7 +199,7 @@ class BuildJob
                 if (Cancel) wc.CancelAsync();
             };
             wc.DownloadFileCompleted += (s, e) => { err = e.Error; if (e.Cancelled) err = new OperationCanceledException(); done.Set(); };
-            wc.DownloadFileAsync(new Uri("https://repo.msys2.org/distrib/msys2-x86_64-latest.sfx.exe"), sfxPath);
+            wc.DownloadFileAsync(new Uri(Builder.MsysUrl), sfxPath);
             done.WaitOne();
             if (err is OperationCanceledException) throw err;
             if (err != null) throw new Exception("No se pudo descargar MSYS2: " + err.Message);

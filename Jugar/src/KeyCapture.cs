@@ -35,9 +35,9 @@ class KeyCapture : Form
         if (k == Keys.Escape) { Result = -1; Close(); return true; }
         if (k == Keys.Delete) { Result = 0; Close(); return true; }
         // GetAsyncKeyState distingue la tecla izquierda de la derecha (0x8000 = pulsada ahora)
-        if (k == Keys.ShiftKey) k = (GetAsyncKeyState(0xA1) & 0x8000) != 0 ? Keys.RShiftKey : Keys.LShiftKey;
-        else if (k == Keys.ControlKey) k = (GetAsyncKeyState(0xA3) & 0x8000) != 0 ? Keys.RControlKey : Keys.LControlKey;
-        else if (k == Keys.Menu) k = (GetAsyncKeyState(0xA5) & 0x8000) != 0 ? Keys.RMenu : Keys.LMenu;
+        if (k == Keys.ShiftKey) k = (GetAsyncKeyState((int)Keys.RShiftKey) & 0x8000) != 0 ? Keys.RShiftKey : Keys.LShiftKey;
+        else if (k == Keys.ControlKey) k = (GetAsyncKeyState((int)Keys.RControlKey) & 0x8000) != 0 ? Keys.RControlKey : Keys.LControlKey;
+        else if (k == Keys.Menu) k = (GetAsyncKeyState((int)Keys.RMenu) & 0x8000) != 0 ? Keys.RMenu : Keys.LMenu;
         int s = Bind.ToSdl(k);
         if (s == 0) return true;                   // tecla no mapeable: seguir esperando otra
         Result = s; Close(); return true;

@@ -82,7 +82,7 @@ static class Builder {
     "sdl3", "shaderc", "vulkan-headers", "vulkan-loader", "python", "python-pillow" };
   public const int RecipeVersion = 3;
   const string PkgPrefix = "mingw-w64-ucrt-x86_64-";
-  const string MsysUrl = "https://repo.msys2.org/distrib/msys2-x86_64-latest.sfx.exe";
+  public const string MsysUrl = "https://repo.msys2.org/distrib/msys2-x86_64-latest.sfx.exe";
 
   public static string Root, Src, Runtime, Game, Logs, Msys, Ucrt;
 

@@ -101,22 +101,22 @@ static class Bind
     {
         var d = new Dictionary<Keys, int>();
         // Keys A..Z are 65..90 and HID letters start at 4: 'A' gives 4 and 'Z' gives 29.
-        for (int i = 0; i < 26; ++i) d[(Keys)(65 + i)] = 4 + i;     // A-Z
+        for (int i = 0; i < 26; ++i) d[Keys.A + i] = 4 + i;         // A-Z
         // HID places 0 after 9: 1..9 map to 30..38 and D0 maps to 39.
-        for (int i = 1; i <= 9; ++i) d[(Keys)(48 + i)] = 29 + i;    // 1-9
+        for (int i = 1; i <= 9; ++i) d[Keys.D0 + i] = 29 + i;       // 1-9
         d[Keys.D0] = 39; d[Keys.Return] = 40; d[Keys.Escape] = 41; d[Keys.Back] = 42; d[Keys.Tab] = 43;
         d[Keys.Space] = 44; d[Keys.OemMinus] = 45; d[Keys.Oemplus] = 46; d[Keys.OemOpenBrackets] = 47;
         d[Keys.OemCloseBrackets] = 48; d[Keys.OemPipe] = 49; d[Keys.OemSemicolon] = 51; d[Keys.OemQuotes] = 52;
         d[Keys.Oemtilde] = 53; d[Keys.Oemcomma] = 54; d[Keys.OemPeriod] = 55; d[Keys.OemQuestion] = 56;
         d[Keys.Capital] = 57;
         // F1 (112) maps to 58 and F12 (123) maps to 69.
-        for (int i = 0; i < 12; ++i) d[(Keys)(112 + i)] = 58 + i;   // F1-F12
+        for (int i = 0; i < 12; ++i) d[Keys.F1 + i] = 58 + i;       // F1-F12
         d[Keys.Insert] = 73; d[Keys.Home] = 74; d[Keys.Prior] = 75; d[Keys.Delete] = 76; d[Keys.End] = 77;
         d[Keys.Next] = 78; d[Keys.Right] = 79; d[Keys.Left] = 80; d[Keys.Down] = 81; d[Keys.Up] = 82;
         d[Keys.Divide] = 84; d[Keys.Multiply] = 85; d[Keys.Subtract] = 86; d[Keys.Add] = 87;
         // NumPad1 (97) maps to 89 and NumPad9 maps to 97. NumPad0 is mapped separately below
         // because HID puts it at 98.
-        for (int i = 1; i <= 9; ++i) d[(Keys)(96 + i)] = 88 + i;    // teclado numerico 1-9
+        for (int i = 1; i <= 9; ++i) d[Keys.NumPad0 + i] = 88 + i;  // teclado numerico 1-9
         d[Keys.NumPad0] = 98; d[Keys.Decimal] = 99;
         // Only side-specific modifiers are mapped. The generic ShiftKey, ControlKey and Menu
         // return 0, so the caller must resolve the side first.
