@@ -20,10 +20,10 @@ class DarkCheckBox : CheckBox
         // The box is as tall as a capital letter and centred on the first line of text.
         int box = Font.Height * 3 / 4, top = (Font.Height - box) / 2 + 1;
         var r = new Rectangle(1, top, box, box);
-        using (var fill = new SolidBrush(Color.FromArgb(22, 30, 44))) g.FillRectangle(fill, r);
-        using (var pen = new Pen(Checked ? Color.FromArgb(76, 182, 255) : Color.FromArgb(70, 90, 115))) g.DrawRectangle(pen, r);
+        using (var fill = new SolidBrush(Wizard.Field)) g.FillRectangle(fill, r);
+        using (var pen = new Pen(Checked ? Wizard.Accent : Color.FromArgb(70, 90, 115))) g.DrawRectangle(pen, r);
         if (Checked)
-            using (var pen = new Pen(Color.FromArgb(132, 232, 255), 2))
+            using (var pen = new Pen(Wizard.Accent2, 2))
                 g.DrawLines(pen, new[] { new Point(r.X + 3, r.Y + box / 2), new Point(r.X + box / 2 - 1, r.Bottom - 3), new Point(r.Right - 3, r.Y + 3) });
         TextRenderer.DrawText(g, Text, Font, new Rectangle(box + 6, 0, Width - box - 6, Height), Enabled ? ForeColor : Color.Gray,
                               TextFormatFlags.WordBreak | TextFormatFlags.Left | TextFormatFlags.Top);

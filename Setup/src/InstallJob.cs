@@ -226,23 +226,23 @@ class InstallJob
         }
         finally { DeleteTree(temp); }
 
-        Progress(0.97, L.T("Creando accesos directos", "Creating shortcuts"), "Ace Combat 04 Shattered Skies");
+        Progress(0.97, L.T("Creando accesos directos", "Creating shortcuts"), Product.LinkName);
         string jugarExe = Path.Combine(Dest, "Jugar.exe");
         string setupExe = Path.Combine(Dest, "Configurar AC4.exe");
         string uninstExe = Path.Combine(Dest, "Desinstalar.exe");
-        string friendly = L.T("Jugar ", "Play ") + "Ace Combat 04: Shattered Skies";
+        string friendly = L.T("Jugar ", "Play ") + Product.Game;
 
         // The two Play shortcuts run as administrator. The settings and uninstall shortcuts do
         // not.
         Files.CreateShortcut(Product.DesktopLink, jugarExe, Dest, friendly, true);
         Directory.CreateDirectory(Product.StartMenuDir);
-        Files.CreateShortcut(Path.Combine(Product.StartMenuDir, "Ace Combat 04 Shattered Skies.lnk"),
+        Files.CreateShortcut(Path.Combine(Product.StartMenuDir, Product.LinkName + ".lnk"),
             jugarExe, Dest, friendly, true);
         Files.CreateShortcut(Path.Combine(Product.StartMenuDir, L.T("Configurar AC4.lnk", "AC4 Settings.lnk")),
             setupExe, Dest, L.T("Gráficos, controles, mods y cheats", "Graphics, controls, mods and cheats"), false);
         if (File.Exists(uninstExe))
             Files.CreateShortcut(Path.Combine(Product.StartMenuDir, L.T("Desinstalar.lnk", "Uninstall.lnk")),
-                uninstExe, Dest, L.T("Desinstalar ", "Uninstall ") + "Ace Combat 04: Shattered Skies",
+                uninstExe, Dest, L.T("Desinstalar ", "Uninstall ") + Product.Game,
                 false);
 
         // Windows' own "Installed apps" entry.
@@ -251,7 +251,7 @@ class InstallJob
             // Written under the current user's hive.
             k.SetValue("DisplayName", "Ace Combat 04: Shattered Skies (Zenvovia)");
             k.SetValue("DisplayVersion", "1.0");
-            k.SetValue("Publisher", "Zenvovia");
+            k.SetValue("Publisher", Product.Project);
             k.SetValue("InstallLocation", Dest);
             k.SetValue("DisplayIcon", jugarExe + ",0");
             // Quoted so that an install path with spaces still runs.

@@ -18,11 +18,11 @@ internal class Wizard : Form
 {
     static readonly Color Ink = Color.FromArgb(236, 242, 250);
     static readonly Color Muted = Color.FromArgb(150, 165, 185);
-    static readonly Color Accent = Color.FromArgb(76, 182, 255);
-    static readonly Color Accent2 = Color.FromArgb(132, 232, 255);
+    internal static readonly Color Accent = Color.FromArgb(76, 182, 255);
+    internal static readonly Color Accent2 = Color.FromArgb(132, 232, 255);
     static readonly Color Ok = Color.FromArgb(120, 220, 150);
     static readonly Color Bad = Color.FromArgb(255, 140, 110);
-    static readonly Color Field = Color.FromArgb(22, 30, 44);
+    internal static readonly Color Field = Color.FromArgb(22, 30, 44);
 
     readonly float scale;
     readonly Image bg;
@@ -626,7 +626,7 @@ internal class Wizard : Form
         sb.Append(T("Juego:      ", "Game:       ")).Append(isoOk != null ? Path.GetFileName(isoOk) : T("(sin elegir)", "(not chosen)")).Append("\n");
         sb.Append(T("Carpeta:    ", "Folder:     ")).Append(tbDir.Text.Trim()).Append("\n");
         sb.Append(T("Idioma:     Español", "Language:   English")).Append("\n");
-        sb.Append(T("Acceso:     escritorio, \"", "Shortcut:   desktop, \"")).Append("Ace Combat 04 Shattered Skies").Append("\"\n");
+        sb.Append(T("Acceso:     escritorio, \"", "Shortcut:   desktop, \"")).Append(Product.LinkName).Append("\"\n");
         sb.Append(T("Mods:       incluidos y desactivados (Configurar AC4 > Mods)\n",
                     "Mods:       included, switched off (Configurar AC4 > Mods)\n"));
         sb.Append(T("            munición, dinero y guiado: pestaña \"Munición y dinero\"\n\n",
@@ -805,7 +805,7 @@ internal class Wizard : Form
                             ? T("El juego se actualizó.", "The game was updated.")
                             : T("El juego quedó instalado.", "The game is installed."))
                             + T(" En el escritorio está el acceso \"", " Your desktop has the shortcut \"")
-                            + "Ace Combat 04 Shattered Skies"
+                            + Product.LinkName
                             + T("\". Los mods vienen desactivados: actívalos cuando quieras en Configurar AC4 > Mods.",
                                 "\". Mods come switched off: enable them whenever you like in Configurar AC4 > Mods."); break;
         }
